@@ -79,8 +79,8 @@ namespace Elralix.Admin
                 _log.LogWarning(prefix + ": отказано — " + AdminProtocol.ForLog(peer.m_playerName) + " не администратор (" + AdminProtocol.ForLog(command) + ").");
                 return;
             }
-            string reply = _handle(command, peer.m_playerName, peer.m_hostName);
             _log.LogInfo(prefix + " " + AdminProtocol.ForLog(command) + " (" + AdminProtocol.ForLog(peer.m_playerName) + ").");
+            string reply = _handle(command, peer.m_playerName, peer.m_hostName);
             ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, "ShowMessage", CenterMessage, reply);
         }
 
