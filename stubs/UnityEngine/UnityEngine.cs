@@ -103,9 +103,7 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         internal static readonly List<MonoBehaviour> Live = new List<MonoBehaviour>();
 
