@@ -83,12 +83,13 @@ namespace PortalHall.Tests
             World.Hub(5, 5);
             World.Pass();
             World.Write("Height", "12");
-            for (int i = 0; i < 100 && !HubPieces().Any(k => k.EndsWith(" 3012.25 -8.00")); i++)
+            const string raisedCeilingTile = "blackmarble_tile_floor_2x2 10811.00 3012.25 -9.00";
+            for (int i = 0; i < 100 && !HubPieces().Contains(raisedCeilingTile); i++)
             {
                 Thread.Sleep(50);
                 World.Pass();
             }
-            Assert.Contains("blackmarble_tile_floor_2x2 10811.00 3012.25 -9.00", HubPieces());
+            Assert.Contains(raisedCeilingTile, HubPieces());
             Assert.Contains("настройки перечитаны", World.Log.ToString());
         }
 
