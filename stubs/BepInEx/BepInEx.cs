@@ -1,8 +1,8 @@
 // Stand-in for the mod loader (BepInEx), which these machines cannot have: only the members that
 // the plug-in and the host program call. A plug-in's Config is the file <Paths.ConfigPath>/<GUID>.cfg;
-// Bind writes every bound setting there, with its section, description and default, and takes a
-// value already in the file; Reload reads the file back into the bound settings. Log lines go to
-// standard output with their level and source.
+// Bind writes every bound setting there, with its section, description and default, and takes the
+// value the file held when the ConfigFile was made; Reload reads the file back into the bound
+// settings. Log lines go to standard output with their level and source.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -81,13 +81,14 @@ namespace BepInEx.Configuration
     public sealed class ConfigFile
     {
         private readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
-        public ConfigFile(string path) { ConfigFilePath = path; }
+        private readonly Dictionary<(string, string), string> _atStart;
+        public ConfigFile(string path) { ConfigFilePath = path; _atStart = Read(); }
         public string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             var entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, Default = ConfigEntryBase.Write(defaultValue), Value = defaultValue };
-            if (Read().TryGetValue((section, key), out var text)) entry.Parse(text);
+            if (_atStart.TryGetValue((section, key), out var text)) entry.Parse(text);
             _entries.Add(entry);
             Save();
             return entry;
