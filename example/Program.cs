@@ -64,6 +64,8 @@ while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
                 break;
             case "chat":
                 var from = Peer(w[1]);
+                // A running server has run frames before anyone speaks: one first, so the channel listens.
+                MonoBehaviour.RunFrame(0.1f);
                 ZRoutedRpc.instance.Route(from.m_uid, ZRoutedRpc.Everybody, ZDOID.None, "ChatMessage",
                     ZDOMan.instance.GetZDO(from.m_characterID).GetPosition(), 1, from.m_playerName, w[2]);
                 break;
