@@ -62,8 +62,8 @@ internal static class Altar
         {
             ours.ForEach(Hall.Destroy);
             items.ForEach(i => Hall.Place(i, sig));
-            var portal = items.First(i => i.Role == "fame.portal.altar");
-            Plugin.Log.LogInfo($"Чертог славы: врата у стартового алтаря ({portal.X:0.#}; {portal.Y:0.##}; {portal.Z:0.#}) — убрано деталей {ours.Count}, поставлено {items.Count}.");
+            var portal = items.FirstOrDefault(i => i.Role == "fame.portal.altar");
+            Plugin.Log.LogInfo($"Чертог славы: врата у стартового алтаря ({portal?.X:0.#}; {portal?.Y:0.##}; {portal?.Z:0.#}) — убрано деталей {ours.Count}, поставлено {items.Count}.");
             // Queried again so the returned portal is one of the freshly placed objects, not a
             // destroyed one.
             ours = Hall.Ours(Hall.Near(temple.Value));

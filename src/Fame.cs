@@ -4,7 +4,7 @@
  * Otherwise it rebuilds on force, on a count mismatch or on a stale signature, keeping objects
  * that already stand in place, and then indexes the objects by role. That index supplies the fame
  * portal for two-way linking and the signs and item stands that UpdateBoard writes. Reward leaders
- * are cached and reparsed only when the queue file's write time changes.
+ * are cached and reparsed only when the queue file's write time changes or its last read failed.
  */
 using System;
 using System.Collections.Generic;
@@ -236,9 +236,6 @@ internal static class Fame
         var stamp = System.IO.File.GetLastWriteTimeUtc(queue);
         if (stamp == _rewardsStamp)
             return _rewardLeaders;
-        // The stamp is recorded before parsing, so a file that fails to parse is not retried until
-        // it is written again.
-        _rewardsStamp = stamp;
 
         try
         {
@@ -277,6 +274,9 @@ internal static class Fame
             _rewardLeaders = opened
                 .Select(kv => new Leader { Name = names.TryGetValue(kv.Key, out var n) && n != "" ? n : "?", Count = kv.Value })
                 .OrderByDescending(l => l.Count).ThenBy(l => l.Name, StringComparer.Ordinal).ToList();
+            // Recorded only once the file is read, so a file that could not be read is read again
+            // on the next pass.
+            _rewardsStamp = stamp;
         }
         catch (Exception e)
         {

@@ -65,7 +65,6 @@ namespace PortalHall
             if (!File.Exists(pending)) return _rewardLeaders;
             DateTime stamp = File.GetLastWriteTimeUtc(pending);
             if (stamp == _rewardsStamp) return _rewardLeaders;
-            _rewardsStamp = stamp;
             try
             {
                 var counts = new Dictionary<long, int>();
@@ -86,6 +85,7 @@ namespace PortalHall
                     }
                 _rewardLeaders = counts.Select(kv => { string n; return new Leader { Name = names.TryGetValue(kv.Key, out n) && n != "" ? n : "?", Count = kv.Value }; })
                     .OrderByDescending(l => l.Count).ThenBy(l => l.Name, StringComparer.Ordinal).ToList();
+                _rewardsStamp = stamp;
             }
             catch (Exception e) { Plugin.Log.LogWarning("Чертог славы: не удалось прочитать данные Event Rewards: " + e.Message); }
             return _rewardLeaders;

@@ -112,9 +112,9 @@ namespace PortalHall.Core
             // Стены — слоями снизу до высоты зала
             int rows = (int)Math.Ceiling(innerY / WallTileHeight - 0.01f);
             // rows = ceil(8 / 4 - 0.01) = 2; the 0.01 absorbs float error just above a whole
-            // number. With WallTiles off, the first layer is skipped, so only layers from 4 m up
-            // are placed.
-            for (int row = s.WallTiles ? 0 : 1; row < rows; row++)
+            // number. With WallTiles off, the layers that the native walls already cover are
+            // skipped (the first, in a 4 m hall), so only layers above the native height are placed.
+            for (int row = s.WallTiles ? 0 : (int)(b.Height / WallTileHeight + 0.01f); row < rows; row++)
                 AddWalls(items, b, s, b.FloorTop + row * WallTileHeight);
 
             // Фонари — если над ними остаётся место
