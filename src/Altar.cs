@@ -56,20 +56,20 @@ internal static class Altar
         // Example: the layout yields four placeable items but only three objects stand nearby, so
         // all of them are removed and placed anew.
         bool rebuild = force || ours.Count != items.Count
-                       || ours.Any(z => z.GetString("elralix.PortalHall.sig", "") != sig);
+                       || ours.Any(z => z.GetString(Hall.SigKey, "") != sig);
 
         if (rebuild)
         {
             ours.ForEach(Hall.Destroy);
             items.ForEach(i => Hall.Place(i, sig));
-            var portal = items.FirstOrDefault(i => i.Role == "fame.portal.altar");
+            var portal = items.FirstOrDefault(i => i.Role == FameRoles.AltarPortal);
             Plugin.Log.LogInfo($"Чертог славы: врата у стартового алтаря ({portal?.X:0.#}; {portal?.Y:0.##}; {portal?.Z:0.#}) — убрано деталей {ours.Count}, поставлено {items.Count}.");
             // Queried again so the returned portal is one of the freshly placed objects, not a
             // destroyed one.
             ours = Hall.Ours(Hall.Near(temple.Value));
         }
 
-        return ours.FirstOrDefault(z => z.GetString("elralix.PortalHall.role", "") == "fame.portal.altar");
+        return ours.FirstOrDefault(z => z.GetString(Hall.RoleKey, "") == FameRoles.AltarPortal);
     }
 
     internal static string Signature(Style style)

@@ -53,7 +53,7 @@ internal static class BossWatch
                 Kind = "boss",
                 Id = name,
                 Players = victors,
-                Result = "victory"
+                Result = ChronicleEntry.Victory
             };
             ChronicleFile.Append(ChronicleFile.PathFor(Paths.ConfigPath, ZNet.instance.GetWorldName()), entry);
             Plugin.Log.LogInfo($"Чертог славы: победа над боссом {name} — {string.Join(", ", victors.ConvertAll(p => p.Name))}.");

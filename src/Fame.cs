@@ -56,7 +56,7 @@ internal static class Fame
         string sig = Signature(style);
 
         bool rebuild = force || ours.Count != items.Count
-                       || ours.Any(z => z.GetString("elralix.PortalHall.sig", "") != sig);
+                       || ours.Any(z => z.GetString(Hall.SigKey, "") != sig);
 
         if (rebuild)
         {
@@ -66,12 +66,12 @@ internal static class Fame
 
         // Objects with an empty role are left out; when two share a role, the first one found is
         // used.
-        var byRole = ours.Where(z => z.GetString("elralix.PortalHall.role", "") != "")
-            .GroupBy(z => z.GetString("elralix.PortalHall.role", ""))
+        var byRole = ours.Where(z => z.GetString(Hall.RoleKey, "") != "")
+            .GroupBy(z => z.GetString(Hall.RoleKey, ""))
             .ToDictionary(g => g.Key, g => g.First());
 
         // With no fame portal found, LinkPortals returns without touching the entrance.
-        LinkPortals(entrance, byRole.TryGetValue("fame.portal.fame", out var f) ? f : null);
+        LinkPortals(entrance, byRole.TryGetValue(FameRoles.FamePortal, out var f) ? f : null);
         UpdateBoard(byRole);
     }
 
@@ -111,7 +111,7 @@ internal static class Fame
         // Ownership is claimed before tag and connection are written, and the object is pushed to
         // clients at once.
         gate.SetOwner(ZDOMan.GetSessionID());
-        gate.Set(ZDOVars.s_tag, "Чертог славы");
+        gate.Set(ZDOVars.s_tag, FameRoles.PortalTag);
         gate.SetConnection(ZDOExtraData.ConnectionType.Portal, other.m_uid);
         ZDOMan.instance.ForceSendZDO(gate.m_uid);
     }
@@ -121,7 +121,7 @@ internal static class Fame
     /// is relinked and retagged.
     /// </summary>
     private static bool IsLinked(ZDO gate, ZDO other)
-        => gate.GetString(ZDOVars.s_tag, "") == "Чертог славы"
+        => gate.GetString(ZDOVars.s_tag, "") == FameRoles.PortalTag
            && gate.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) == other.m_uid;
 
     // ---------------- выкладка ----------------
@@ -154,8 +154,8 @@ internal static class Fame
                 kept.SetOwner(ZDOMan.GetSessionID());
                 // The kept object gets the new signature and role, so the next Tick's signature
                 // check passes without rebuilding.
-                kept.Set("elralix.PortalHall.sig", sig);
-                kept.Set("elralix.PortalHall.role", item.Role ?? "");
+                kept.Set(Hall.SigKey, sig);
+                kept.Set(Hall.RoleKey, item.Role ?? "");
                 keptCount++;
             }
             else

@@ -16,8 +16,8 @@ namespace PortalHall.Core
             float z = tz - s.AltarGateDistance;
             return new List<DecorItem>
             {
-                new DecorItem("Piece_grausten_floor_4x4", tx, ty, z, 0f, 0f, "fame.altar.floor"),
-                new DecorItem(s.Portal, tx, ty + 0.25f, z, 0f, 0f, "fame.portal.altar")
+                new DecorItem("Piece_grausten_floor_4x4", tx, ty, z, 0f, 0f, FameRoles.AltarFloor),
+                new DecorItem(s.Portal, tx, ty + 0.25f, z, 0f, 0f, FameRoles.AltarPortal)
             };
         }
     }

@@ -69,7 +69,7 @@ namespace PortalHall.Core
             }
 
             // Портал у южной стены
-            add(s.Portal, 0f, floorY, -10.5f, 0f, 0f, "fame.portal.fame");
+            add(s.Portal, 0f, floorY, -10.5f, 0f, 0f, FameRoles.FamePortal);
 
             // Южная стена — заголовок, заказы, клад и скупка
             Sign(add, 0f, floorY + 3.9f, Wall.South, FameRoles.Header("gate"));
@@ -84,18 +84,18 @@ namespace PortalHall.Core
             }
 
             Sign(add, 7.5f, floorY + 2.9f, Wall.South, FameRoles.Header("treasure"));
-            Sign(add, 7.5f, floorY + 2.2f, Wall.South, "treasure.sign");
+            Sign(add, 7.5f, floorY + 2.2f, Wall.South, FameRoles.TreasureSign);
             // The buyer chests at x 5 and x 10 flank the treasure signs at 7.5.
-            add("piece_chest_blackmetal", 5f, floorY, -11.1f, 0f, 0f, "buyer.chest.sell");
-            Sign(add, 5f, floorY + 1.9f, Wall.South, "buyer.sign.sell");
-            add("piece_chest_blackmetal", 10f, floorY, -11.1f, 0f, 0f, "buyer.chest.salvage");
-            Sign(add, 10f, floorY + 1.9f, Wall.South, "buyer.sign.salvage");
+            add("piece_chest_blackmetal", 5f, floorY, -11.1f, 0f, 0f, FameRoles.BuyerSellChest);
+            Sign(add, 5f, floorY + 1.9f, Wall.South, FameRoles.BuyerSellSign);
+            add("piece_chest_blackmetal", 10f, floorY, -11.1f, 0f, 0f, FameRoles.BuyerSalvageChest);
+            Sign(add, 10f, floorY + 1.9f, Wall.South, FameRoles.BuyerSalvageSign);
 
             // Запад — банк: сундук у стены и табличка над ним
-            add("piece_chest_blackmetal", -11.1f, floorY, 5.5f, 90f, 0f, "bank.chest");
+            add("piece_chest_blackmetal", -11.1f, floorY, 5.5f, 90f, 0f, FameRoles.BankChest);
             // On the west wall the first argument is z, so this sign hangs at z = 5.5, directly
             // above the bank chest placed at x = -11.1, z = 5.5.
-            Sign(add, 5.5f, floorY + 1.9f, Wall.West, "bank.sign");
+            Sign(add, 5.5f, floorY + 1.9f, Wall.West, FameRoles.BankSign);
 
             // Север — пьедесталы боссов
             int bossCount = FameCatalog.Bosses.Length;

@@ -131,7 +131,7 @@ namespace PortalHall.Core
             // hall at least 20 m deep, which is five slabs.
             if (s.FamePortal && !s.AltarGate && (b.MaxZ - b.MinZ) / 2f - PortalMargin >= portalZ)
                 items.Add(new DecorItem(s.Portal, b.CenterX, floorY, b.CenterZ + portalZ,
-                    180f, 0f, "fame.portal.hub"));
+                    180f, 0f, FameRoles.HubPortal));
 
             return items;
         }
