@@ -77,7 +77,7 @@ internal static class Fame
 
     /// <summary>Центр площадки чертога: по оси X главного зала, на своей высоте и своём смещении по Z.</summary>
     internal static Vector3 Anchor()
-        => new(Hall.HubAnchor.x, 4000.25f, FameLayout.OffsetZ);
+        => new(Hall.HubAnchor.x, FameLayout.FloorTop, FameLayout.OffsetZ);
 
     /// <summary>
     /// Any change in the style key or the version string alters the signature and forces a rebuild
@@ -185,9 +185,9 @@ internal static class Fame
         for (int i = 0; i < 5; i++)
         {
             string line = i >= renown.Length ? "—" : (i + 1).ToString() + ". " + renown[i];
-            // Over 50 characters, the line is cut to 49 plus an ellipsis, making 50. Example: 1.
-            // followed by a 60 character name gives 63 characters and is cut.
-            board[FameRoles.RenownSign(i)] = line.Length > 50 ? line.Substring(0, 49) + "…" : line;
+            // Over SignLimit (50) characters, the line is cut to 49 plus an ellipsis, making 50.
+            // Example: 1. followed by a 60 character name gives 63 characters and is cut.
+            board[FameRoles.RenownSign(i)] = FameBoard.Fit(line);
         }
 
         foreach (var kv in board)

@@ -168,8 +168,8 @@ namespace PortalHall
         {
             // Example: FloorTop 3000.25 gives floorY 3000 and ceilingY 3004.5; tiles within 0.3 m
             // of each height count as floor or ceiling.
-            var floorY = bounds.FloorTop - 0.25f;
-            var ceilingY = floorY + 4.5f;
+            var floorY = bounds.FloorTop - HallBounds.FloorHalfThickness;
+            var ceilingY = floorY + HallBounds.CeilingAbove;
             var ceiling = hubTiles.Where(z => Mathf.Abs(z.GetPosition().y - ceilingY) < 0.3f).ToList();
             if (!keep)
             {

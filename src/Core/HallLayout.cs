@@ -180,9 +180,9 @@ namespace PortalHall.Core
             int every = Math.Max(1, s.LanternEvery);
             for (int i = 0; i < b.TilesX; i += every)
             {
-                // Uses slab centres, MinX + 2 + i × 4, where the 4 m factor is WallTileHeight.
+                // Uses slab centres, MinX + 2 + i × 4, where 4 m is the slab size HallBounds.Tile.
                 // With five slabs and every = 2, i takes 0, 2 and 4.
-                float x = b.MinX + 2f + i * WallTileHeight;   // центры плит пола по 4 м
+                float x = b.MinX + HallBounds.Tile / 2f + i * HallBounds.Tile;   // центры плит пола по 4 м
                 // Lanterns sit perp (0.22 m) inside the bounds edge, measured from the bounds and
                 // not from the wall tile face.
                 items.Add(new DecorItem(s.Lantern, x, y, b.MinZ + perp, 90f));
@@ -190,7 +190,7 @@ namespace PortalHall.Core
             }
             for (int i = 0; i < b.TilesZ; i += every)
             {
-                float z = b.MinZ + 2f + i * WallTileHeight;
+                float z = b.MinZ + HallBounds.Tile / 2f + i * HallBounds.Tile;
                 items.Add(new DecorItem(s.Lantern, b.MinX + perp, y, z, 180f));
                 items.Add(new DecorItem(s.Lantern, b.MaxX - perp, y, z, 0f));
             }
