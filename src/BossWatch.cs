@@ -37,13 +37,13 @@ internal static class BossWatch
 
             Vector3 at = zdo.GetPosition();
             var victors = new List<ChroniclePlayer>();
-            foreach (var peer2 in ZNet.instance.GetPeers())
+            foreach (var connected in ZNet.instance.GetPeers())
             {
-                var c = peer2.m_characterID.IsNone() ? null : ZDOMan.instance.GetZDO(peer2.m_characterID);
+                var c = connected.m_characterID.IsNone() ? null : ZDOMan.instance.GetZDO(connected.m_characterID);
                 // Distance is inclusive: a player exactly 60 units away counts. Peers without a
                 // character are skipped.
                 if (c != null && Vector3.Distance(c.GetPosition(), at) <= VictorRadius)
-                    victors.Add(new ChroniclePlayer(c.GetLong(ZDOVars.s_playerID, 0L), peer2.m_playerName));
+                    victors.Add(new ChroniclePlayer(c.GetLong(ZDOVars.s_playerID, 0L), connected.m_playerName));
             }
 
             var entry = new ChronicleEntry

@@ -228,12 +228,12 @@ internal static class Fame
     /// <summary>Лидеры по числу выданных наград Event Rewards; без файла очереди — прежний список.</summary>
     private static List<Leader> RewardLeaders()
     {
-        string queue = System.IO.Path.Combine(Paths.ConfigPath, "elralix.EventRewards.queue.json");
-        string players = System.IO.Path.Combine(Paths.ConfigPath, "elralix.EventRewards.players.json");
-        if (!System.IO.File.Exists(queue))
+        string queue = Path.Combine(Paths.ConfigPath, "elralix.EventRewards.queue.json");
+        string players = Path.Combine(Paths.ConfigPath, "elralix.EventRewards.players.json");
+        if (!File.Exists(queue))
             return _rewardLeaders;
 
-        var stamp = System.IO.File.GetLastWriteTimeUtc(queue);
+        var stamp = File.GetLastWriteTimeUtc(queue);
         if (stamp == _rewardsStamp)
             return _rewardLeaders;
 
@@ -245,7 +245,7 @@ internal static class Fame
             // Each brace pair without nested braces is one entry; only entries whose state is
             // delivered are counted. Example: three delivered entries for player 7 give opened[7]
             // = 3.
-            foreach (Match m in Regex.Matches(System.IO.File.ReadAllText(queue), @"\{[^{}]*\}"))
+            foreach (Match m in Regex.Matches(File.ReadAllText(queue), @"\{[^{}]*\}"))
             {
                 if (!Regex.IsMatch(m.Value, @"""state""\s*:\s*""delivered"""))
                     continue;
@@ -258,8 +258,8 @@ internal static class Fame
                 opened[id] = opened.TryGetValue(id, out var n) ? n + 1 : 1;
             }
 
-            if (System.IO.File.Exists(players))
-                foreach (Match m in Regex.Matches(System.IO.File.ReadAllText(players), @"\{[^{}]*\}"))
+            if (File.Exists(players))
+                foreach (Match m in Regex.Matches(File.ReadAllText(players), @"\{[^{}]*\}"))
                 {
                     if (!long.TryParse(Regex.Match(m.Value, @"""playerId""\s*:\s*(-?\d+)").Groups[1].Value,
                             NumberStyles.Integer, CultureInfo.InvariantCulture, out var id))
